@@ -22,7 +22,17 @@ namespace update
         HTTP301,
         HTTP302,
         HTTPError,
-        ConnectFailed
+        ConnectFailed,
+        ReadBufferOverflowException,
+        OutOfMemory,
+        AuthentificationFailure,
+        ProxyAuthentificationFailure,
+        BadGateway,
+        Forbidden,
+        RequestTooBig,
+        Timeout,
+        ProtocolViolation,
+        TrustFailure
     }
     class CPage
     {

@@ -5,6 +5,7 @@ using System.Collections.Specialized;
 using System.Net;
 using System.Text;
 using System.IO;
+using update;
 
 namespace zaltetro.Network {
     /// <summary>

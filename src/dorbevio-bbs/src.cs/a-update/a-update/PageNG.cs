@@ -11,6 +11,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
+using update;
 
 namespace zaltetro.Network
     {

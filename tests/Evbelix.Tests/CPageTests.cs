@@ -1,0 +1,74 @@
+using System;
+using System.Collections;
+using Evbelix.Kernel;
+using update;
+using Xunit;
+
+namespace Evbelix.Tests
+{
+#pragma warning disable 618 // zaltetro.Network.CPage помечен как устаревший
+    public class CPageTests
+    {
+        [Fact]
+        public void Wrapper_Load_ReturnsPageAndForwardsProgress()
+        {
+            using (var server = new LocalServer())
+            {
+                var page = new zaltetro.Network.CPage(server.Url("/"), AppConfig.cfgUpdateUserAgent, null, null);
+                int progressEvents = 0;
+                page.ContentsProgressChanged += (s, e) => { Assert.Same(page, s); progressEvents++; };
+
+                Assert.Equal(CustomError.None, page.Load(true));
+                Assert.Equal("ok", page.Contents);
+                Assert.True(progressEvents > 0);
+            }
+        }
+
+        [Fact]
+        public void Wrapper_PostAndLoad_SendsEscapedBody()
+        {
+            using (var server = new LocalServer())
+            {
+                var page = new zaltetro.Network.CPage(server.Url("/"), AppConfig.cfgUpdateUserAgent, null, null);
+
+                Assert.Equal(CustomError.None, page.PostAndLoad(new Hashtable { { "q", "a b" } }, true));
+                Assert.Equal("q=a%20b", server.Body);
+            }
+        }
+
+        [Fact]
+        public void OldVersion_Load_FiresEvents()
+        {
+            using (var server = new LocalServer())
+            {
+                var page = new update.CPage(server.Url("/"), AppConfig.cfgUpdateUserAgent, null, "");
+                bool loaded = false;
+                page.PageLoadedSuccessfully += (s, e) => loaded = true;
+
+                Assert.Equal(CustomError.None, page.Load(true, false));
+                Assert.True(loaded);
+                Assert.Equal("ok", page.Contents);
+            }
+
+            var failing = new update.CPage(new Uri("http://127.0.0.1:" + LocalServer.FreePort() + "/"), AppConfig.cfgUpdateUserAgent, null, "");
+            bool failed = false;
+            failing.PageLoadFailed += (s, e) => failed = true;
+
+            Assert.Equal(CustomError.ConnectFailed, failing.Load(true, false));
+            Assert.True(failed);
+        }
+
+        [Fact]
+        public void OldVersion_PostAndLoad_SendsBody()
+        {
+            using (var server = new LocalServer())
+            {
+                var page = new update.CPage(server.Url("/"), AppConfig.cfgUpdateUserAgent, null, "");
+
+                Assert.Equal(CustomError.None, page.PostAndLoad(new Hashtable { { "q", "a b" } }, false, false));
+                Assert.Equal("POST", server.Method);
+                Assert.Equal("&q=a%20b", server.Body);
+            }
+        }
+    }
+}
