@@ -170,8 +170,9 @@ namespace Evbelix.Tests
         {
             using (var server = new LocalServer())
             {
+                var windows1251 = Encoding.GetEncoding(1251);
                 var html = "<p title=\"Привет\">Text &amp; <a href=\"/about\">About</a> <a href='http://other.example/page.html'>Other</a></p>";
-                server.Respond = c => LocalServer.Reply(c, 200, html, Encoding.GetEncoding(1251));
+                server.Respond = c => LocalServer.Reply(c, 200, html, windows1251);
                 var url = server.Url("/");
                 var page = NewPage();
                 page.GET(url);
@@ -179,11 +180,11 @@ namespace Evbelix.Tests
                 Assert.Equal(new[] { url + "about/" }, page.GetAllLinks(url, true, false, true));
                 Assert.Equal(new[] { url + "about/", "http://other.example/page.html" }, page.GetAllLinks(url, false, false, true));
                 Assert.Equal("Text About Other", page.InnerText);
-                Assert.Equal(html, page.GetContents(Encoding.GetEncoding(1251)));
+                Assert.Equal(html, page.GetContents(windows1251));
 
                 var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "sub", "page.html");
                 Assert.True(page.SaveBinary(file));
-                Assert.Equal(Encoding.GetEncoding(1251).GetBytes(html), File.ReadAllBytes(file));
+                Assert.Equal(windows1251.GetBytes(html), File.ReadAllBytes(file));
                 Directory.Delete(Path.GetDirectoryName(Path.GetDirectoryName(file)), true);
             }
         }
