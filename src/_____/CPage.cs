@@ -97,9 +97,10 @@ namespace update
         public CustomError Load(bool fireEvents, bool AllowAutoRedirect)
         {
             this._contents = "";
+            HttpWebResponse response = null;
             try
             {
-                HttpWebResponse response = (HttpWebResponse)GetHttpWebGetRequest(this.URL, AllowAutoRedirect).GetResponse();
+                response = (HttpWebResponse)GetHttpWebGetRequest(this.URL, AllowAutoRedirect).GetResponse();
                 Stream receiveStream = response.GetResponseStream();
 
                 if (response.ContentLength > 0)
@@ -124,6 +125,7 @@ namespace update
             }
             catch (WebException ex)
             {
+                if (ex.Response != null) ex.Response.Close();
                 switch (ex.Status)
                 {
                     case WebExceptionStatus.ConnectFailure:
@@ -151,12 +153,17 @@ namespace update
                 if (fireEvents && this.PageLoadFailed != null)
                     this.PageLoadFailed(this, new EventArgs());
             }
+            finally
+            {
+                if (response != null) response.Close();
+            }
 
             return this.LastStatusOnEvent;
         }
         public CustomError PostAndLoad(Hashtable postData, bool fireEvents, bool AllowAutoRedirect)
         {
             this._contents = "";
+            HttpWebResponse response = null;
             try
             {
                 string rawPostData = "";
@@ -166,7 +173,7 @@ namespace update
                 HttpWebRequest request = GetHttpWebPostRequest(this.URL, postDataBytes.Length, AllowAutoRedirect);
                 using (Stream dataStream = request.GetRequestStream())
                     dataStream.Write(postDataBytes, 0, postDataBytes.Length);
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                response = (HttpWebResponse)request.GetResponse();
                 Stream receiveStream = response.GetResponseStream();
 
                 if (response.ContentLength > 0)
@@ -190,6 +197,7 @@ namespace update
             }
             catch (WebException ex)
             {
+                if (ex.Response != null) ex.Response.Close();
                 switch (ex.Status)
                 {
                     case WebExceptionStatus.ConnectFailure:
@@ -216,6 +224,10 @@ namespace update
                 this.LastStatusOnEvent = CustomError.UnknownExceptionThrown;
                 if (fireEvents && this.PageLoadFailed != null)
                     this.PageLoadFailed(this, new EventArgs());
+            }
+            finally
+            {
+                if (response != null) response.Close();
             }
 
             return this.LastStatusOnEvent;
@@ -307,11 +319,10 @@ namespace update
             if (relativeLink.Contains("://"))
                 return relativeLink;
             string baseUrl = this.GetDomainUrl();
-            if (relativeLink[0] != '/')
-                relativeLink = "/" + relativeLink;
-            if (!LinkPointsToFile(relativeLink))
+            if (!LinkPointsToFile(relativeLink) && !relativeLink.EndsWith("/") && relativeLink.IndexOf('?') < 0)
                 relativeLink += "/";
-            return baseUrl + relativeLink;
+            Uri absoluteLink;
+            return Uri.TryCreate(new Uri(baseUrl + this.URL.AbsolutePath), relativeLink, out absoluteLink) ? absoluteLink.AbsoluteUri : relativeLink;
         }
         private static bool LinkPointsToFile(string relativeLink)
         {

@@ -70,5 +70,18 @@ namespace Evbelix.Tests
                 Assert.Equal("&q=a%20b", server.Body);
             }
         }
+
+        [Fact]
+        public void OldVersion_GetAllLinks_ResolvesAgainstPagePath()
+        {
+            using (var server = new LocalServer())
+            {
+                server.Respond = c => LocalServer.Reply(c, 200, "<a href=\"next.html\">1</a> <a href=\"sub/\">2</a> <a href=\"?p=2\">3</a>");
+                var page = new update.CPage(server.Url("/dir/page.html"), AppConfig.cfgUpdateUserAgent, null, "");
+                page.Load(false, false);
+
+                Assert.Equal(new[] { "http://127.0.0.1/dir/next.html", "http://127.0.0.1/dir/sub/", "http://127.0.0.1/dir/page.html?p=2" }, page.GetAllLinks(false).ToArray());
+            }
+        }
     }
 }

@@ -45,7 +45,9 @@ namespace Evbelix.Tests
             using (var server = new LocalServer())
             {
                 server.Respond = c => LocalServer.Reply(c, c.Request.RawUrl == "/403" ? 403 : c.Request.RawUrl == "/404" ? 404 : 200, "тело ответа " + new string('x', 100));
+                ServicePointManager.FindServicePoint(server.Url("/")).ConnectionLimit = 1;
                 var page = NewPage();
+                page.TimeoutSeconds = 5;
 
                 Assert.Equal(CustomError.Forbidden, page.GET(server.Url("/403")));
 
@@ -54,6 +56,7 @@ namespace Evbelix.Tests
                 Assert.StartsWith("тело ответа", page.Contents);
 
                 Assert.Equal(CustomError.ReadBufferOverflowException, page.GET(server.Url("/"), 10, (Dictionary<string, string>)null));
+                Assert.Equal(CustomError.None, page.GET(server.Url("/")));
             }
             Assert.Equal(CustomError.ConnectFailed, NewPage().GET("http://127.0.0.1:" + LocalServer.FreePort() + "/"));
         }
@@ -94,12 +97,16 @@ namespace Evbelix.Tests
         {
             using (var server = new LocalServer())
             {
-                var status = NewPage().POSTMultipart(server.Url("/"), new Dictionary<string, string> { { "field", "value1" } }, false, null);
+                server.Respond = c => LocalServer.Reply(c, 200, "принято");
+                var page = NewPage();
+
+                var status = page.POSTMultipart(server.Url("/"), new Dictionary<string, string> { { "field", "значение" } }, false, null);
 
                 Assert.Equal(CustomError.None, status);
                 Assert.StartsWith("multipart/form-data; boundary=", server.ContentType);
                 Assert.Contains("Content-Disposition: form-data; name=\"field\"", server.Body);
-                Assert.Contains("value1", server.Body);
+                Assert.Contains("значение", server.Body);
+                Assert.Equal("принято", page.Contents);
             }
         }
 
@@ -171,18 +178,22 @@ namespace Evbelix.Tests
             using (var server = new LocalServer())
             {
                 var windows1251 = Encoding.GetEncoding(1251);
-                var html = "<p title=\"Привет\">Text &amp; <a href=\"/about\">About</a> <a href='http://other.example/page.html'>Other</a></p>";
+                var html = "<p title=\"Привет\">Text &amp; <a href=\"/about\">About</a> <a href='http://other.example/page.html'>Other</a></p>"
+                    + "<a href=\"sub/\"></a><a href=\"?p=2\"></a><a href=\"//cdn.example/lib\"></a>";
                 server.Respond = c => LocalServer.Reply(c, 200, html, windows1251);
-                var url = server.Url("/");
+                var url = server.Url("/dir/page.html");
+                var root = server.Url("/").ToString();
                 var page = NewPage();
                 page.GET(url);
 
-                Assert.Equal(new[] { url + "about/" }, page.GetAllLinks(url, true, false, true));
-                Assert.Equal(new[] { url + "about/", "http://other.example/page.html" }, page.GetAllLinks(url, false, false, true));
+                Assert.Equal(new[] { root + "about/", root + "dir/sub/", url + "?p=2" }, page.GetAllLinks(url, true, false, true));
+                Assert.Equal(new[] { root + "about/", "http://other.example/page.html", root + "dir/sub/", url + "?p=2", "http://cdn.example/lib/" }, page.GetAllLinks(url, false, false, true));
                 Assert.Equal("Text About Other", page.InnerText);
                 Assert.Equal(html, page.GetContents(windows1251));
 
                 var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "sub", "page.html");
+                Assert.True(page.SaveBinary(file));
+                File.AppendAllText(file, "старый хвост");
                 Assert.True(page.SaveBinary(file));
                 Assert.Equal(windows1251.GetBytes(html), File.ReadAllBytes(file));
                 Directory.Delete(Path.GetDirectoryName(Path.GetDirectoryName(file)), true);

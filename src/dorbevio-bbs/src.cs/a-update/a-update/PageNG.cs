@@ -193,11 +193,10 @@ namespace zaltetro.Network
 
             Contents = "";
             DateTime startGetTimestamp = DateTime.Now;
+            WebResponse response = null;
 
             try
                 {
-                WebResponse response = null;
-
                 try
                     {
                     WebRequest request = CreateGETRequest(url, getHeaders);
@@ -311,6 +310,10 @@ namespace zaltetro.Network
                 LogPacket(exUnhandled);
                 throw;
                 }
+            finally
+                {
+                response?.Close();
+                }
 
             return LastStatusOnEvent;
             }
@@ -415,7 +418,7 @@ namespace zaltetro.Network
 
 
 
-            return POST(url, postData2send, Encoding.ASCII, Encoding.ASCII, isXMLHttpRequest, contentType, headers);
+            return POST(url, postData2send, defaultEncoding, defaultEncoding, isXMLHttpRequest, contentType, headers);
 
 
             }
@@ -435,6 +438,7 @@ namespace zaltetro.Network
             Contents = "";
 
             DateTime startGetTimestamp = DateTime.Now;
+            System.Net.HttpWebResponse response = null;
 
             try
                 {
@@ -447,7 +451,6 @@ namespace zaltetro.Network
                 if (contentType != null) request.ContentType = contentType;
 
 
-                System.Net.HttpWebResponse response;
                 Stream responseStream;
 
                 using (Stream requestStream = request.GetRequestStream())
@@ -512,6 +515,7 @@ namespace zaltetro.Network
                         {
 
                         }
+                    exc.Response.Close();
                     }
 
                 LogPacket(exc);
@@ -535,6 +539,10 @@ namespace zaltetro.Network
                 {
                 LogPacket(exUnhandled);
                 throw;
+                }
+            finally
+                {
+                response?.Close();
                 }
 
             return LastStatusOnEvent;
@@ -621,6 +629,7 @@ namespace zaltetro.Network
             catch (WebException exc)
                 {
                 LastStatusOnEvent = ExplainWebException(exc);
+                exc.Response?.Close();
                 LogPacket(exc);
                 }
             catch (IOException ex)
@@ -962,7 +971,7 @@ namespace zaltetro.Network
                     Directory.CreateDirectory(fi.DirectoryName);
                     }
 
-                using (Stream sw = System.IO.File.OpenWrite(SaveFileName))
+                using (Stream sw = System.IO.File.Create(SaveFileName))
                     {
                     sw.Write(ContentsBinary, 0, ContentsBinary.Length);
                     sw.Flush();
@@ -1084,11 +1093,10 @@ namespace zaltetro.Network
             if (relativeLink.Contains("://")) return relativeLink;
 
             string domainUrl = GetDomainUrl(url, includePortIfNot80);
-            if (relativeLink[0] != '/') relativeLink = "/" + relativeLink;
 
-            if (!LinkPointsToFile(relativeLink)) relativeLink += "/";
+            if (!LinkPointsToFile(relativeLink) && !relativeLink.EndsWith("/") && relativeLink.IndexOfAny(new[] { '?', '#' }) < 0) relativeLink += "/";
 
-            return domainUrl + relativeLink;
+            return Uri.TryCreate(new Uri(domainUrl + url.AbsolutePath), relativeLink, out Uri absoluteLink) ? absoluteLink.AbsoluteUri : relativeLink;
             }
 
         private static bool LinkPointsToFile(string relativeLink)
