@@ -14,7 +14,7 @@ namespace Evbelix.Tests
             Assert.StartsWith("Файлы оригинальной поставки повреждены", hint);
             Assert.EndsWith("сборка повреждена", hint);
 
-            Assert.Equal(CSolvableException.HintR, CSolvableException.GetHint(new Exception("Ошибка (HRESULT: 0x800736B1)")));
+            Assert.Equal(CSolvableException.HintVCRedistMissing, CSolvableException.GetHint(new Exception("Ошибка (HRESULT: 0x800736B1)")));
             Assert.Equal("", CSolvableException.GetHint(new Exception("что-то другое")));
         }
     }

@@ -73,7 +73,7 @@ namespace Evbelix.Kernel
 
         internal static string HintJSON = @"Отсутствуют необходимые для работы библиотеки. Скачайте с официального сайта свежий дистрибутив и переустановите программу. Перед установкой, ОБЯЗАТЕЛЬНО сохраните расположенный в рабочей директории программы файл evbelix.key. После переустановки программы, до первого запуска, поместите сохраненный файл в новую рабочую папку программы. В случае проблем обратитесь в тех. поддержку.";
 
-        internal static string HintR = @"В системе отсутствуют необходимые версии библиотек Microsoft (Microsoft Visual C++ 2008 Service Pack 1 Redistributable Package MFC Security Update). Вы можете переустановить программу, скачав содержащий все необходимые библиотеки дистрибутив с официального сайта, либо скачать и установить искомые библиотеки самостоятельно, используя ссылки, указанные в инструкции пользователя: http://manual.softvendor.example/Технические_требования_для_запуска_программы. Переустановка непосредственно настоящей программы в таком случае не потребуется.";
+        internal static string HintVCRedistMissing = @"В системе отсутствуют необходимые версии библиотек Microsoft (Microsoft Visual C++ 2008 Service Pack 1 Redistributable Package MFC Security Update). Вы можете переустановить программу, скачав содержащий все необходимые библиотеки дистрибутив с официального сайта, либо скачать и установить искомые библиотеки самостоятельно, используя ссылки, указанные в инструкции пользователя: http://manual.softvendor.example/Технические_требования_для_запуска_программы. Переустановка непосредственно настоящей программы в таком случае не потребуется.";
 
         internal static string HintSQLite_2_2_9_13 = @"Была подключена некорректная версия библиотеки SQLite. Если в рабочей директории программы присутствует файл SQLite.Interop.dll - удалите его. Файлы с таким же именем, расположенные в поддиректориях /x86 и /x64, необходимо оставить." + "\r\n\r\n" + 
             @"Подробное описание проблемы с вариантами решения: http://manual.softvendor.example/2-2-9-13-troubleshooting";
@@ -94,7 +94,7 @@ namespace Evbelix.Kernel
             new KeyValuePair<string, string>("Невозможно загрузить файл или сборку \"Newtonsoft.Json", HintJSON),
             new KeyValuePair<string, string>("Could not load file or assembly 'Newtonsoft.Json", HintJSON), // неанглийская локаль и старое исключение
             
-            new KeyValuePair<string, string>("HRESULT: 0x800736B1", HintR),
+            new KeyValuePair<string, string>("HRESULT: 0x800736B1", HintVCRedistMissing),
 
             new KeyValuePair<string, string>("sqlite3_changes_interop", HintSQLite_2_2_9_13),
             };

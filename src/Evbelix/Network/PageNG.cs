@@ -26,14 +26,14 @@ namespace zaltetro.Network
                 }
             }
 
-        private class some23
+        private class LoadedPage
             {
             public readonly string Contents;
             public readonly string ResponseContensType;
             public CookieCollection SavedCookies;
             public readonly byte[] ContentsBinary;
 
-            public some23()
+            public LoadedPage()
                 {
                 ResponseContensType = "";
                 }
@@ -1014,23 +1014,23 @@ namespace zaltetro.Network
             {
             ArrayList FilesList = new ArrayList();
 
-            Regex imgRegg = new Regex("<img[^>]*?src=[\"']*?([a-zA-Z0-9;&%?=,./:\\-_]+?)[\\s\"']+.*?>",
+            Regex imgRegex = new Regex("<img[^>]*?src=[\"']*?([a-zA-Z0-9;&%?=,./:\\-_]+?)[\\s\"']+.*?>",
                         RegexOptions.Singleline);
             Regex importRegex = new Regex("import\\s*?url\\(\\s*?[\"']*?([a-zA-Z0-9;&%?=,./:\\-_]+?)[\"']*?\\s*?\\)",
                         RegexOptions.Singleline);
-            Regex linkRegg = new Regex("<link[^>]*?href=[\"']*?([a-zA-Z0-9;&%?=,./:\\-_]+?)[\\s\"']+.*?>",
+            Regex linkRegex = new Regex("<link[^>]*?href=[\"']*?([a-zA-Z0-9;&%?=,./:\\-_]+?)[\\s\"']+.*?>",
                         RegexOptions.Singleline);
-            Regex jscriptRegg = new Regex("<script[^>]*?src=[\"']*?([a-zA-Z0-9;&%?=,./:\\-_]+?)[\\s\"']+.*?>",
+            Regex jscriptRegex = new Regex("<script[^>]*?src=[\"']*?([a-zA-Z0-9;&%?=,./:\\-_]+?)[\\s\"']+.*?>",
                         RegexOptions.Singleline);
-            Regex backgroundRegg = new Regex("<[^>]*?background=[\"']*?([a-zA-Z0-9;&%?=,./:\\-_]+?)[\\s\"']+.*?>",
+            Regex backgroundRegex = new Regex("<[^>]*?background=[\"']*?([a-zA-Z0-9;&%?=,./:\\-_]+?)[\\s\"']+.*?>",
                         RegexOptions.Singleline);
 
             ArrayList regexes = new ArrayList();
-            regexes.Add(imgRegg);
+            regexes.Add(imgRegex);
             regexes.Add(importRegex);
-            regexes.Add(jscriptRegg);
-            regexes.Add(backgroundRegg);
-            regexes.Add(linkRegg);
+            regexes.Add(jscriptRegex);
+            regexes.Add(backgroundRegex);
+            regexes.Add(linkRegex);
 
             foreach (Regex r in regexes)
                 {
@@ -1049,10 +1049,10 @@ namespace zaltetro.Network
             {
             HashSet<string> LinksList = new HashSet<string>();
 
-            Regex aRegg = new Regex("<a[^>]*?href=[\"']*?([a-zA-Z0-9;#&%?=,./:\\-_]+?)[\\s\"']+.*?>",
+            Regex aRegex = new Regex("<a[^>]*?href=[\"']*?([a-zA-Z0-9;#&%?=,./:\\-_]+?)[\\s\"']+.*?>",
                         RegexOptions.Singleline);
 
-            foreach (Match m in aRegg.Matches(Contents))
+            foreach (Match m in aRegex.Matches(Contents))
                 {
                 string link = MakeLinkAbsolute(url, m.Groups[1].ToString(), includePortIfNot80);
 
