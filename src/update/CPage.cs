@@ -235,8 +235,8 @@ namespace update
         private HttpWebRequest GetHttpWebGetRequest(Uri URL, bool AllowAutoRedirect)
         {
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(URL);
-            req.Timeout = (int)30000;
-            req.CookieContainer = new CookieContainer(); ;
+            req.Timeout = 30000;
+            req.CookieContainer = new CookieContainer();
             req.CookieContainer.Add(cookies2use);
             req.UserAgent = parserUserAgent;
             req.Accept = "text/html, application/xml;q=0.9, application/xhtml+xml, image/png, image/jpeg, image/gif, image/x-xbitmap, */*;q=0.1";
@@ -380,9 +380,8 @@ namespace update
                     saveStream.Flush();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string DoSomething = ex.Message;
                 return false;
             }
             return true;

@@ -106,24 +106,17 @@ namespace zaltetro.Network {
         /// <param name="SecurityProtocol">[optional] Использовать для соединения указанные версии протоколов. Без этого аргумента, по умолчанию, пробует версии протоколов Tls | Tls11 | Tls12.</param>
         public CPage(Uri URL, String parserUserAgent, CookieCollection cookies2use, CProxyInfo proxy2use, IPEndPoint forceIPv4EndPoint, SecurityProtocolType SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12)
         {
-            try
-            {
-                this.Page = new PageNG(parserUserAgent, cookies2use, proxy2use, forceIPv4EndPoint, SecurityProtocol);
+            this.Page = new PageNG(parserUserAgent, cookies2use, proxy2use, forceIPv4EndPoint, SecurityProtocol);
 
-                // пересылаем события внутреннего PageNG в события этого класса
-                this.Page.ContentsSizeEstimated += new EventHandler(Page_ContentsSizeEstimated);
-                this.Page.ContentsProgressChanged += new EventHandler(Page_ContentsProgressChanged);
+            // пересылаем события внутреннего PageNG в события этого класса
+            this.Page.ContentsSizeEstimated += new EventHandler(Page_ContentsSizeEstimated);
+            this.Page.ContentsProgressChanged += new EventHandler(Page_ContentsProgressChanged);
 
-                // Пусть такой и остается непривязанной к внутреннему PageNG объектом
-                this.URL = URL;
+            // Пусть такой и остается непривязанной к внутреннему PageNG объектом
+            this.URL = URL;
 
-                ServicePointManager.Expect100Continue = false;
-                ServicePointManager.SecurityProtocol = SecurityProtocol;
-            }
-            catch (Exception e)
-            {
-                throw;
-            }
+            ServicePointManager.Expect100Continue = false;
+            ServicePointManager.SecurityProtocol = SecurityProtocol;
         }
 
         /// <summary>

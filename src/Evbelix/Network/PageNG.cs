@@ -168,7 +168,7 @@ namespace zaltetro.Network
             return GET(url, null, readLimitBytes, encodingResponse);
             }
         /// <summary>
-        /// // request page using GET method
+        /// request page using GET method
         /// </summary>
         /// <param name="url"></param>
         /// <param name="getHeaders">
@@ -213,10 +213,10 @@ namespace zaltetro.Network
                 catch (WebException weex)
                     {
 
-                    response = weex.Response as System.Net.HttpWebResponse;
+                    response = weex.Response as HttpWebResponse;
 
-                    if (response == null || (response is System.Net.HttpWebResponse && ((response as System.Net.HttpWebResponse).StatusCode == System.Net.HttpStatusCode.ProxyAuthenticationRequired ||
-                                                                                    (response as System.Net.HttpWebResponse).StatusCode == System.Net.HttpStatusCode.Forbidden)))
+                    if (response == null || (response is HttpWebResponse && ((response as HttpWebResponse).StatusCode == HttpStatusCode.ProxyAuthenticationRequired ||
+                                                                                    (response as HttpWebResponse).StatusCode == HttpStatusCode.Forbidden)))
                         {
                         throw;
                         }
@@ -255,10 +255,10 @@ namespace zaltetro.Network
                 responseStream.Close();
                 LastResponseTime = DateTime.Now.Subtract(startGetTimestamp);
 
-                if (response is System.Net.HttpWebResponse)
+                if (response is HttpWebResponse)
                     {
-                    SavedCookies = (response as System.Net.HttpWebResponse).Cookies;
-                    ResponseHTTPCode = (response as System.Net.HttpWebResponse).StatusCode;
+                    SavedCookies = (response as HttpWebResponse).Cookies;
+                    ResponseHTTPCode = (response as HttpWebResponse).StatusCode;
                     }
                 response.Close();
                 IsLoaded = true;
@@ -278,10 +278,10 @@ namespace zaltetro.Network
                 LastResponseTime = DateTime.Now.Subtract(startGetTimestamp);
                 LastStatusOnEvent = ExplainWebException(exc);
 
-                if (exc.Response is System.Net.HttpWebResponse)
+                if (exc.Response is HttpWebResponse)
                     {
-                    ResponseHTTPCode = (exc.Response as System.Net.HttpWebResponse).StatusCode;
-                    ResponseHTTPExplain = (exc.Response as System.Net.HttpWebResponse).StatusDescription;
+                    ResponseHTTPCode = (exc.Response as HttpWebResponse).StatusCode;
+                    ResponseHTTPExplain = (exc.Response as HttpWebResponse).StatusDescription;
                     }
                 else ResponseHTTPExplain = exc.Message;
 
@@ -293,7 +293,7 @@ namespace zaltetro.Network
                 LastStatusOnEvent = CustomError.FailedToLoadPage;
                 LogPacket(ex);
                 }
-            catch (System.NotSupportedException ex)
+            catch (NotSupportedException ex)
                 {
                 LastResponseTime = DateTime.Now.Subtract(startGetTimestamp);
                 LastStatusOnEvent = CustomError.UnknownExceptionThrown;
@@ -351,7 +351,7 @@ namespace zaltetro.Network
                 postData.Aggregate(new NameValueCollection(),
                 (seed, current) => { seed.Add(current.Key, current.Value); return seed;
                         }),
-                boundary); ;
+                boundary);
             }
         private string formatPostMultipart(NameValueCollection values, string boundary)
             {
@@ -438,7 +438,7 @@ namespace zaltetro.Network
             Contents = "";
 
             DateTime startGetTimestamp = DateTime.Now;
-            System.Net.HttpWebResponse response = null;
+            HttpWebResponse response = null;
 
             try
                 {
@@ -459,7 +459,7 @@ namespace zaltetro.Network
                     }
 
                 LogPacket(request, postDataBytes);
-                response = (System.Net.HttpWebResponse)request.GetResponse();
+                response = (HttpWebResponse)request.GetResponse();
 
                 ResponseContensType = response.ContentType;
 
@@ -499,12 +499,12 @@ namespace zaltetro.Network
                 LastResponseTime = DateTime.Now.Subtract(startGetTimestamp);
                 LastStatusOnEvent = ExplainWebException(exc);
 
-                if (exc.Response is System.Net.HttpWebResponse)
+                if (exc.Response is HttpWebResponse)
                     {
-                    ResponseHTTPCode = (exc.Response as System.Net.HttpWebResponse).StatusCode;
-                    ResponseHTTPExplain = (exc.Response as System.Net.HttpWebResponse).StatusDescription;
+                    ResponseHTTPCode = (exc.Response as HttpWebResponse).StatusCode;
+                    ResponseHTTPExplain = (exc.Response as HttpWebResponse).StatusDescription;
 
-                    ResponseURL = (exc.Response as System.Net.HttpWebResponse).ResponseUri;
+                    ResponseURL = (exc.Response as HttpWebResponse).ResponseUri;
 
                     try
                         {
@@ -528,7 +528,7 @@ namespace zaltetro.Network
                 LogPacket(ex);
                 throw;
                 }
-            catch (System.NotSupportedException ex)
+            catch (NotSupportedException ex)
                 {
                 LastResponseTime = DateTime.Now.Subtract(startGetTimestamp);
                 LastStatusOnEvent = CustomError.UnknownExceptionThrown;
@@ -637,7 +637,7 @@ namespace zaltetro.Network
                 LastStatusOnEvent = CustomError.FailedToLoadPage;
                 LogPacket(ex);
                 }
-            catch (System.NotSupportedException ex)
+            catch (NotSupportedException ex)
                 {
                 LastStatusOnEvent = CustomError.UnknownExceptionThrown;
                 LogPacket(ex);
@@ -666,17 +666,17 @@ namespace zaltetro.Network
             request.Method = "GET";
             request.Timeout = TimeoutSeconds * 1000;
 
-            if (request is System.Net.HttpWebRequest)
+            if (request is HttpWebRequest)
                 {
-                var httprq = request as System.Net.HttpWebRequest;
+                var httprq = request as HttpWebRequest;
 
                 if (forceIPv4EndPoint != null)
                     {
-                    httprq.ServicePoint.BindIPEndPointDelegate = new System.Net.BindIPEndPoint((System.Net.ServicePoint servicePoint, System.Net.IPEndPoint remoteEndPoint, int retryCount) =>
+                    httprq.ServicePoint.BindIPEndPointDelegate = new BindIPEndPoint((ServicePoint servicePoint, IPEndPoint remoteEndPoint, int retryCount) =>
                     {
-                        if (remoteEndPoint.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6)
+                        if (remoteEndPoint.AddressFamily == AddressFamily.InterNetworkV6)
                             {
-                            return new System.Net.IPEndPoint(System.Net.IPAddress.IPv6Any, 0);
+                            return new IPEndPoint(IPAddress.IPv6Any, 0);
                             }
                         else return forceIPv4EndPoint;
                     });
@@ -723,7 +723,7 @@ namespace zaltetro.Network
                 {
                 if (proxy.IsNotNull && proxy.HasAuth)
                     {
-                    request.Headers.Add("Proxy-Authorization: Basic " + Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(proxy.User + ":" + proxy.Password)));
+                    request.Headers.Add("Proxy-Authorization: Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes(proxy.User + ":" + proxy.Password)));
                     }
                 request.Proxy = proxy.ToWebProxy();
                 }
@@ -755,9 +755,9 @@ namespace zaltetro.Network
             if (isXMLHttpRequest) request.Headers.Add("X-Requested-With", "XMLHttpRequest");
             if (postHeaders != null)
                 {
-                foreach (var headertitle in postHeaders.Keys)
+                foreach (string headertitle in postHeaders.Keys)
                     {
-                    request.Headers.Add(headertitle as string, postHeaders[headertitle as string]);
+                    request.Headers.Add(headertitle, postHeaders[headertitle]);
                     }
                 }
             return request;
@@ -775,15 +775,15 @@ namespace zaltetro.Network
                         case HttpStatusCode.BadGateway:
                             return CustomError.BadGateway;
                         default:
-                            if (exc.Response is System.Net.HttpWebResponse)
+                            if (exc.Response is HttpWebResponse)
                                 {
-                                switch ((exc.Response as System.Net.HttpWebResponse).StatusCode)
+                                switch ((exc.Response as HttpWebResponse).StatusCode)
                                     {
-                                    case System.Net.HttpStatusCode.ProxyAuthenticationRequired:
+                                    case HttpStatusCode.ProxyAuthenticationRequired:
                                         return CustomError.ProxyAuthentificationFailure;
-                                    case System.Net.HttpStatusCode.Forbidden:
+                                    case HttpStatusCode.Forbidden:
                                         return CustomError.Forbidden;
-                                    case System.Net.HttpStatusCode.RequestEntityTooLarge:
+                                    case HttpStatusCode.RequestEntityTooLarge:
                                         return CustomError.RequestTooBig;
                                     default:
                                         return CustomError.HTTPError;
@@ -971,15 +971,14 @@ namespace zaltetro.Network
                     Directory.CreateDirectory(fi.DirectoryName);
                     }
 
-                using (Stream sw = System.IO.File.Create(SaveFileName))
+                using (Stream sw = File.Create(SaveFileName))
                     {
                     sw.Write(ContentsBinary, 0, ContentsBinary.Length);
                     sw.Flush();
                     }
                 }
-            catch (Exception e)
+            catch (Exception)
                 {
-                string ignoreMsg = e.Message;
                 return false;
                 }
             return true;
