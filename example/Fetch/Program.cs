@@ -18,7 +18,12 @@ namespace Fetch
                 return 1;
             }
 
-            var url = new Uri(args[0]);
+            Uri url;
+            if (!Uri.TryCreate(args[0], UriKind.Absolute, out url))
+            {
+                Console.WriteLine("Неверный адрес страницы: " + args[0]);
+                return 1;
+            }
             var page = new PageNG(AppConfig.cfgUpdateUserAgent, null, null);
             CustomError status = page.GET(url);
 

@@ -168,7 +168,7 @@ namespace update
             {
                 string rawPostData = "";
                 foreach (string key in postData.Keys)
-                    rawPostData += "&" + key + "=" + Uri.EscapeDataString(postData[key].ToString());
+                    rawPostData += "&" + Uri.EscapeDataString(key) + "=" + Uri.EscapeDataString(postData[key].ToString());
                 byte[] postDataBytes = Encoding.ASCII.GetBytes(rawPostData);
                 HttpWebRequest request = GetHttpWebPostRequest(this.URL, postDataBytes.Length, AllowAutoRedirect);
                 using (Stream dataStream = request.GetRequestStream())
@@ -303,7 +303,7 @@ namespace update
             {
                 Uri URLToTest = new Uri(absoluteLink);
                 Uri baseDomain = new Uri(this.GetDomainUrl());
-                if (URLToTest.Host.Contains(baseDomain.Host) || baseDomain.Host.Contains(URLToTest.Host))
+                if (URLToTest.Host == baseDomain.Host || URLToTest.Host.EndsWith("." + baseDomain.Host) || baseDomain.Host.EndsWith("." + URLToTest.Host))
                     return true;
             }
             catch (UriFormatException)

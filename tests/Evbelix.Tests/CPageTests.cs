@@ -33,6 +33,9 @@ namespace Evbelix.Tests
 
                 Assert.Equal(CustomError.None, page.PostAndLoad(new Hashtable { { "q", "a b" } }, true));
                 Assert.Equal("q=a%20b", server.Body);
+
+                Assert.Equal(CustomError.None, page.PostAndLoad(new Hashtable { { "a b&c=", "d" } }, true));
+                Assert.Equal("a%20b%26c%3D=d", server.Body);
             }
         }
 
@@ -68,6 +71,9 @@ namespace Evbelix.Tests
                 Assert.Equal(CustomError.None, page.PostAndLoad(new Hashtable { { "q", "a b" } }, false, false));
                 Assert.Equal("POST", server.Method);
                 Assert.Equal("&q=a%20b", server.Body);
+
+                Assert.Equal(CustomError.None, page.PostAndLoad(new Hashtable { { "a b&c=", "d" } }, false, false));
+                Assert.Equal("&a%20b%26c%3D=d", server.Body);
             }
         }
 
@@ -81,6 +87,20 @@ namespace Evbelix.Tests
                 page.Load(false, false);
 
                 Assert.Equal(new[] { "http://127.0.0.1/dir/next.html", "http://127.0.0.1/dir/sub/", "http://127.0.0.1/dir/page.html?p=2" }, page.GetAllLinks(false).ToArray());
+            }
+        }
+
+        [Fact]
+        public void OldVersion_GetAllLinks_CurrentDomainOnly()
+        {
+            using (var server = new LocalServer())
+            {
+                server.Respond = c => LocalServer.Reply(c, 200, "<a href=\"/a.html\">1</a> <a href=\"http://www.localhost/b.html\">2</a>"
+                    + " <a href=\"http://mylocalhost/c.html\">3</a> <a href=\"http://host/d.html\">4</a>");
+                var page = new update.CPage(new Uri("http://localhost:" + server.Port + "/"), AppConfig.cfgUpdateUserAgent, null, "");
+                page.Load(false, false);
+
+                Assert.Equal(new[] { "http://localhost/a.html", "http://www.localhost/b.html" }, page.GetAllLinks(true).ToArray());
             }
         }
     }

@@ -68,11 +68,11 @@ namespace Evbelix.Tests
             {
                 var page = NewPage();
 
-                var status = page.POST(server.Url("/form"), new Dictionary<string, string> { { "a", "1" }, { "b", "x y" } }, Encoding.UTF8, Encoding.UTF8, true);
+                var status = page.POST(server.Url("/form"), new Dictionary<string, string> { { "a", "1" }, { "b", "x y" }, { "c&d=e f", "2" } }, Encoding.UTF8, Encoding.UTF8, true);
 
                 Assert.Equal(CustomError.None, status);
                 Assert.Equal("POST", server.Method);
-                Assert.Equal("a=1&b=x%20y", server.Body);
+                Assert.Equal("a=1&b=x%20y&c%26d%3De%20f=2", server.Body);
                 Assert.Equal("XMLHttpRequest", server.Headers["X-Requested-With"]);
                 Assert.Equal("ok", page.Contents);
             }
@@ -197,6 +197,21 @@ namespace Evbelix.Tests
                 Assert.True(page.SaveBinary(file));
                 Assert.Equal(windows1251.GetBytes(html), File.ReadAllBytes(file));
                 Directory.Delete(Path.GetDirectoryName(Path.GetDirectoryName(file)), true);
+            }
+        }
+
+        [Fact]
+        public void GetAllLinks_CurrentDomainWithSubdomains()
+        {
+            using (var server = new LocalServer())
+            {
+                server.Respond = c => LocalServer.Reply(c, 200, "<a href=\"/a.html\">1</a> <a href=\"http://www.localhost/b.html\">2</a>"
+                    + " <a href=\"http://mylocalhost/c.html\">3</a> <a href=\"http://host/d.html\">4</a>");
+                var url = new Uri("http://localhost:" + server.Port + "/");
+                var page = NewPage();
+                page.GET(url);
+
+                Assert.Equal(new[] { url + "a.html", "http://www.localhost/b.html" }, page.GetAllLinks(url, true, true, true));
             }
         }
 

@@ -251,7 +251,7 @@ namespace zaltetro.Network {
         {
             String postBody = "";
             foreach (String key in postData.Keys)
-                postBody += "&" + key + "=" + Uri.EscapeDataString(postData[key].ToString());
+                postBody += "&" + Uri.EscapeDataString(key) + "=" + Uri.EscapeDataString(postData[key].ToString());
 
             return PostAndLoad(postBody, fireEvents, encode, decode, isXMLHttpRequest);
         }

@@ -328,7 +328,7 @@ namespace zaltetro.Network
 
             foreach (string key in postData.Keys)
                 {
-                postDataText += string.Format("&{0}={1}", key, Uri.EscapeDataString(postData[key]));
+                postDataText += string.Format("&{0}={1}", Uri.EscapeDataString(key), Uri.EscapeDataString(postData[key]));
                 }
             return postDataText;
             }
@@ -1070,7 +1070,7 @@ namespace zaltetro.Network
 
                 if (includingSubdomains)
                     {
-                    if (link.Host.Contains(domain.Host) || domain.Host.Contains(link.Host))
+                    if (link.Host == domain.Host || link.Host.EndsWith("." + domain.Host) || domain.Host.EndsWith("." + link.Host))
                         {
                         return true;
                         }
